@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -7,7 +8,7 @@ unsafe static partial class Module
     #region P/Invoke
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcrt", EntryPoint = "_mainCRTStartup")]
     public static extern uint _mainCRTStartup();
 
     [SuppressUnmanagedCodeSecurity]
@@ -25,6 +26,40 @@ unsafe static partial class Module
     [SuppressUnmanagedCodeSecurity]
     [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
     public static extern void glutMainLoop();
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern void glutInit(int* argc, sbyte** argv);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern int glutCreateWindow(sbyte* title);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern void glutDisplayFunc(DisplayCallback callback);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern void glutReshapeFunc(ReshapeCallback callback);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern void glutKeyboardFunc(KeyboardCallback callback);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern void glutMouseFunc(MouseCallback callback);
+
+    [SuppressUnmanagedCodeSecurity]
+    [DllImport("glut32", CallingConvention = CallingConvention.Winapi)]
+    public static extern void glutMotionFunc(MotionCallback callback);
+
+    public delegate void DisplayCallback();
+    public delegate void ReshapeCallback(int width, int height);
+    public delegate void KeyboardCallback(byte key, int x, int y);
+    public delegate void MouseCallback(int button, int state, int x, int y);
+    public delegate void MotionCallback(int x, int y);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("opengl32", CallingConvention = CallingConvention.Winapi)]
@@ -52,24 +87,24 @@ unsafe static partial class Module
 
     [SuppressUnmanagedCodeSecurity]
     [SpecialName]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "cg")]
     public static extern ofstream* cg(ofstream* self, sbyte* name, int mode, int prot, int flags);
 
     [SuppressUnmanagedCodeSecurity]
     [SpecialName]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "cf")]
     public static extern ifstream* cf(ifstream* self, sbyte* name, int mode, int prot, int flags);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "cc")]
     public static extern void cc(ios* stream);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "cd")]
     public static extern void cd(ifstream* stream);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "ce")]
     public static extern void ce(ofstream* stream);
 
     [SuppressUnmanagedCodeSecurity]
@@ -93,31 +128,31 @@ unsafe static partial class Module
     public static extern void glEnd();
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "bc_byte")]
     public static extern ostream* bc(ostream* stream, byte value);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "ca")]
     public static extern ostream* ca(ostream* stream);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "bc_int")]
     public static extern ostream* bc(ostream* stream, int value);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "bc_text")]
     public static extern ostream* bc(ostream* stream, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "bb")]
     public static extern istream* bb(istream* stream, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "cb_double")]
     public static extern istream* cb(istream* stream, double* value);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "cb_int")]
     public static extern istream* cb(istream* stream, int* value);
 
     [SuppressUnmanagedCodeSecurity]
@@ -125,11 +160,11 @@ unsafe static partial class Module
     public static extern void* malloc(uint size);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "delete")]
     public static extern void @delete(void* pointer);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcirt", EntryPoint = "new")]
     public static extern void* @new(uint size);
 
     #endregion
@@ -151,6 +186,16 @@ unsafe static partial class Module
     /// </summary>
     private const int OptionFlagOffset = 32;
     private const int StateFlagOffset = 33;
+
+    private static haarDecomp* hd;
+    private static int resX;
+    private static int resY;
+    // Held here so the callbacks live as long as the window.
+    private static readonly DisplayCallback display = bu;
+    private static readonly ReshapeCallback reshape = bz;
+    private static readonly KeyboardCallback keyboard = bx;
+    private static readonly MouseCallback mouse = bv;
+    private static readonly MotionCallback motion = bw;
 
     public static unsafe istream* bb(istream* s, byte* line) {
         return bb(s, (sbyte*)line);
@@ -198,6 +243,29 @@ unsafe static partial class Module
     public static unsafe void bf(haarDecomp* decomp, [MarshalAs(UnmanagedType.U1)] bool enabled) {
         *(bool*)((byte*)decomp + OptionFlagOffset) = enabled;
     }
+    public static unsafe void bg(haarDecomp* s) {
+        bf(s, !*(bool*)((byte*)s + OptionFlagOffset));
+    }
+    public static unsafe void bh(haarDecomp* s, int coefficients, int workBuffer, int count, int step) {
+        // Inverse step on one line: averages in the first half, details in the second, and each
+        // pair comes back as average + detail, average - detail. One channel at a time, copied
+        // into the work buffer first.
+        int half = count / 2;
+        float* work = (float*)workBuffer;
+        for (int channel = 0; channel < 3; channel++)
+        {
+            double* line = (double*)coefficients + channel;
+            for (int i = 0; i < count; i++)
+            {
+                work[i * step] = (float)line[i * step * 3];
+            }
+            for (int i = 0; i < half; i++)
+            {
+                line[2 * i * step * 3] = work[i * step] + work[(half + i) * step];
+                line[(2 * i + 1) * step * 3] = work[i * step] - work[(half + i) * step];
+            }
+        }
+    }
     [return: MarshalAs(UnmanagedType.U1)]
     public static unsafe bool bi(haarDecomp* s) {
         byte* fields = (byte*)s;
@@ -233,8 +301,115 @@ unsafe static partial class Module
     public static unsafe void bj(haarDecomp* s) {
         while (bi(s)) ;
     }
+    public static unsafe void bk(haarDecomp* s, int coefficients, int workBuffer, int count, int step) {
+        // Forward step on one line, laid out as in bh: each pair (a, b) becomes (a + b) / 2 in the
+        // first half and (a - b) / 2 in the second.
+        int half = count / 2;
+        float* work = (float*)workBuffer;
+        for (int channel = 0; channel < 3; channel++)
+        {
+            double* line = (double*)coefficients + channel;
+            for (int i = 0; i < count; i++)
+            {
+                work[i * step] = (float)line[i * step * 3];
+            }
+            for (int i = 0; i < half; i++)
+            {
+                line[i * step * 3] = (work[2 * i * step] + work[(2 * i + 1) * step]) / 2;
+                line[(half + i) * step * 3] = (work[2 * i * step] - work[(2 * i + 1) * step]) / 2;
+            }
+        }
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static unsafe bool bl(haarDecomp* s) {
+        byte* fields = (byte*)s;
+        int* width = (int*)(fields + WidthOffset);
+        int* height = (int*)(fields + HeightOffset);
+        if (*width > 1 && *height > 1 && *width % 2 == 0 && *height % 2 == 0)
+        {
+            int* stride = (int*)(fields + StrideOffset);
+            int* coefficients = (int*)(fields + CoefficientsOffset);
+            int* workBuffer = (int*)(fields + WorkBufferOffset);
+            for (int row = 0; row < *height; row++)
+            {
+                // The mirror of bi: rows first, then columns.
+                int start = *stride * row;
+                bk(s, start * 24 + *coefficients, start * 4 + *workBuffer, *width, 1);
+            }
+            for (int column = 0; column < *width; column++)
+            {
+                bk(s, *coefficients + column * 24, *workBuffer + column * 4, *height, *stride);
+            }
+            *width = *width / 2;
+            *height = *height / 2;
+            *(int*)(fields + LevelOffset) += 1;
+            return true;
+        }
+        return false;
+    }
     public static unsafe void bm(haarDecomp* s) {
         while (bl(s)) ;
+    }
+    public static unsafe void bn(haarDecomp* s) {
+        // The state flag is the zoom: while it is set, only the current averages fill the window.
+        bool* zoom = (bool*)((byte*)s + StateFlagOffset);
+        *zoom = !*zoom;
+    }
+    public static unsafe void bo(haarDecomp* s) {
+        // One GL_QUADS (7) quad a shown element, over -1..1 with row 0 at the top.
+        int* size = stackalloc int[2];
+        float* colour = stackalloc float[3];
+        bt(s, 0, 0, size, colour);
+        glBegin(7);
+        for (int row = 0; row < size[1]; row++)
+        {
+            for (int column = 0; column < size[0]; column++)
+            {
+                bt(s, column, row, size, colour);
+                glColor3f(colour[0], colour[1], colour[2]);
+                float left = column * 2f / size[0] - 1;
+                float right = (column + 1) * 2f / size[0] - 1;
+                float top = 1 - row * 2f / size[1];
+                float bottom = 1 - (row + 1) * 2f / size[1];
+                glVertex2f(left, top);
+                glVertex2f(right, top);
+                glVertex2f(right, bottom);
+                glVertex2f(left, bottom);
+            }
+        }
+        glEnd();
+    }
+    public static unsafe void bp(haarDecomp* s, sbyte* fileName) {
+        // Reads a plain PPM (P3, no comment lines): the magic word, width, height and maximum, then
+        // the samples, divided by the maximum. Image data and coefficients take 24 bytes an
+        // element, the work buffer 4.
+        ifstream file;
+        byte* magic = stackalloc byte[256];
+        int width = 0;
+        int height = 0;
+        int maximum = 0;
+        istream* stream = (istream*)cf(&file, fileName, 1, 0, 0);
+        bb(stream, magic);
+        cb(cb(cb(stream, &width), &height), &maximum);
+        int count = width * height;
+        double* imageData = (double*)@new((uint)count * 24);
+        double* coefficients = (double*)@new((uint)count * 24);
+        for (int i = 0; i < count * 3; i++)
+        {
+            cb(stream, imageData + i);
+            imageData[i] = imageData[i] / maximum;
+            coefficients[i] = imageData[i];
+        }
+        byte* fields = (byte*)s;
+        *(int*)(fields + ImageDataOffset) = (int)imageData;
+        *(int*)(fields + CoefficientsOffset) = (int)coefficients;
+        *(int*)(fields + WorkBufferOffset) = (int)@new((uint)count * 4);
+        *(int*)(fields + StrideOffset) = width;
+        *(int*)(fields + TotalHeightOffset) = height;
+        *(int*)(fields + HeightOffset) = height;
+        *(int*)(fields + WidthOffset) = width;
+        *(int*)(fields + LevelOffset) = 0;
+        bq(&file);
     }
     public static unsafe void bq(ifstream* s) {
         // The stream sits 12 bytes into the object (8 in bs), so the pointer is moved there before
@@ -243,10 +418,56 @@ unsafe static partial class Module
         cd(stream);
         cc((ios*)stream);
     }
+    public static unsafe void br(haarDecomp* s, int width, int height) {
+        // Writes what the window shows to out.ppm as a plain PPM, at width x height, nearest
+        // element, each channel clamped and scaled to 0..255.
+        ofstream file;
+        int* size = stackalloc int[2];
+        float* colour = stackalloc float[3];
+        bt(s, 0, 0, size, colour);
+        fixed (byte* name = "out.ppm"u8, magic = "P3"u8)
+        {
+            ostream* stream = (ostream*)cg(&file, (sbyte*)name, 2, 0, 0);
+            endl(bc(stream, (sbyte*)magic));
+            endl(bc(bc(bc(stream, width), (byte)' '), height));
+            endl(bc(stream, 255));
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    bt(s, x * size[0] / width, y * size[1] / height, size, colour);
+                    for (int channel = 0; channel < 3; channel++)
+                    {
+                        bc(bc(stream, (int)(Math.Clamp(colour[channel], 0f, 1f) * 255 + 0.5f)), (byte)' ');
+                    }
+                }
+                endl(stream);
+            }
+        }
+        bs(&file);
+    }
     public static unsafe void bs(ofstream* s) {
         ofstream* stream = (ofstream*)((byte*)s + 8);
         ce(stream);
         cc((ios*)stream);
+    }
+    public static unsafe void bt(haarDecomp* s, int column, int row, int* size, float* colour) {
+        // Shared by bo and br. The shown size: the current averages while zoomed (the state flag),
+        // else the whole array. The colour of element (column, row): while the option flag is set,
+        // 0.5 is added outside the averages, so signed details show around mid grey.
+        byte* fields = (byte*)s;
+        int width = *(int*)(fields + WidthOffset);
+        int height = *(int*)(fields + HeightOffset);
+        int stride = *(int*)(fields + StrideOffset);
+        bool zoom = *(bool*)(fields + StateFlagOffset);
+        size[0] = zoom ? width : stride;
+        size[1] = zoom ? height : *(int*)(fields + TotalHeightOffset);
+        double* element = (double*)*(int*)(fields + CoefficientsOffset) + (row * stride + column) * 3;
+        bool lifted = *(bool*)(fields + OptionFlagOffset) && (column >= width || row >= height);
+        for (int channel = 0; channel < 3; channel++)
+        {
+            colour[channel] = (float)(element[channel] + (lifted ? 0.5 : 0));
+        }
     }
     public static unsafe void bu() {
         // 0x4000 is GL_COLOR_BUFFER_BIT. Only colour is cleared before drawing into the back
@@ -306,4 +527,47 @@ unsafe static partial class Module
         glLoadIdentity();
         glutPostRedisplay();
     }
+    public static unsafe int Main(string[] args) {
+        hd = bd((haarDecomp*)@new((uint)sizeof(haarDecomp)));
+        bf(hd, false);
+        sbyte* name = args.Length > 0 ? (sbyte*)Marshal.StringToHGlobalAnsi(args[0]) : null;
+        if (name != null)
+        {
+            bp(hd, name);
+        }
+        int width = *(int*)((byte*)hd + StrideOffset);
+        if (width == 0)
+        {
+            Console.Error.WriteLine("usage: wavelet picture.ppm (a plain PPM, P3, that can be read)");
+            return 1;
+        }
+        // GLUT_DOUBLE | GLUT_RGB, as bu swaps buffers; the window takes the picture's size.
+        int argc = 1;
+        sbyte** argv = stackalloc sbyte*[] { name, null };
+        glutInit(&argc, argv);
+        glutInitDisplayMode(2);
+        glutInitWindowSize(width, *(int*)((byte*)hd + TotalHeightOffset));
+        glutInitWindowPosition(100, 100);
+        glutCreateWindow(name);
+        glutDisplayFunc(display);
+        glutReshapeFunc(reshape);
+        glutKeyboardFunc(keyboard);
+        glutMouseFunc(mouse);
+        glutMotionFunc(motion);
+        glutMainLoop();
+        return 0;
+    }
 };
+
+// Eight 4-byte fields, the two flag bytes and padding, at the offsets Module names.
+[StructLayout(LayoutKind.Sequential, Size = 36)]
+struct haarDecomp { }
+
+// The C++ runtime's streams, opaque here: the stand-in keeps its state in the first 20 bytes.
+[StructLayout(LayoutKind.Sequential, Size = 24)]
+struct ifstream { }
+[StructLayout(LayoutKind.Sequential, Size = 24)]
+struct ofstream { }
+struct ios { }
+struct istream { }
+struct ostream { }
