@@ -87,25 +87,25 @@ unsafe static partial class Module
 
     [SuppressUnmanagedCodeSecurity]
     [SpecialName]
-    [DllImport("msvcirt", EntryPoint = "cg")]
-    public static extern ofstream* cg(ofstream* self, sbyte* name, int mode, int prot, int flags);
+    [DllImport("msvcirt", EntryPoint = "ofstream_constructor")]
+    public static extern ofstream* OfstreamConstructor(ofstream* self, sbyte* name, int mode, int prot, int flags);
 
     [SuppressUnmanagedCodeSecurity]
     [SpecialName]
-    [DllImport("msvcirt", EntryPoint = "cf")]
-    public static extern ifstream* cf(ifstream* self, sbyte* name, int mode, int prot, int flags);
+    [DllImport("msvcirt", EntryPoint = "ifstream_constructor")]
+    public static extern ifstream* IfstreamConstructor(ifstream* self, sbyte* name, int mode, int prot, int flags);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "cc")]
-    public static extern void cc(ios* stream);
+    [DllImport("msvcirt", EntryPoint = "ios_destructor")]
+    public static extern void IosDestructor(ios* stream);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "cd")]
-    public static extern void cd(ifstream* stream);
+    [DllImport("msvcirt", EntryPoint = "ifstream_destructor")]
+    public static extern void IfstreamDestructor(ifstream* stream);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "ce")]
-    public static extern void ce(ofstream* stream);
+    [DllImport("msvcirt", EntryPoint = "ofstream_destructor")]
+    public static extern void OfstreamDestructor(ofstream* stream);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("opengl32", CallingConvention = CallingConvention.Winapi)]
@@ -128,32 +128,32 @@ unsafe static partial class Module
     public static extern void glEnd();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "bc_byte")]
-    public static extern ostream* bc(ostream* stream, byte value);
+    [DllImport("msvcirt", EntryPoint = "write_byte")]
+    public static extern ostream* Write(ostream* stream, byte value);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "ca")]
-    public static extern ostream* ca(ostream* stream);
+    [DllImport("msvcirt", EntryPoint = "flush_stream")]
+    public static extern ostream* FlushStream(ostream* stream);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "bc_int")]
-    public static extern ostream* bc(ostream* stream, int value);
+    [DllImport("msvcirt", EntryPoint = "write_int")]
+    public static extern ostream* Write(ostream* stream, int value);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "bc_text")]
-    public static extern ostream* bc(ostream* stream, sbyte* text);
+    [DllImport("msvcirt", EntryPoint = "write_text")]
+    public static extern ostream* Write(ostream* stream, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "bb")]
-    public static extern istream* bb(istream* stream, sbyte* text);
+    [DllImport("msvcirt", EntryPoint = "read_text")]
+    public static extern istream* Read(istream* stream, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "cb_double")]
-    public static extern istream* cb(istream* stream, double* value);
+    [DllImport("msvcirt", EntryPoint = "read_double")]
+    public static extern istream* Read(istream* stream, double* value);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("msvcirt", EntryPoint = "cb_int")]
-    public static extern istream* cb(istream* stream, int* value);
+    [DllImport("msvcirt", EntryPoint = "read_int")]
+    public static extern istream* Read(istream* stream, int* value);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
@@ -197,20 +197,20 @@ unsafe static partial class Module
     private static readonly MouseCallback mouse = bv;
     private static readonly MotionCallback motion = bw;
 
-    public static unsafe istream* bb(istream* s, byte* line) {
-        return bb(s, (sbyte*)line);
+    public static unsafe istream* Read(istream* stream, byte* line) {
+        return Read(stream, (sbyte*)line);
     }
     [SpecialName]
-    public static unsafe ostream* bc(ostream* os, sbyte c) {
-        return bc(os, (byte)c);
+    public static unsafe ostream* Write(ostream* os, sbyte c) {
+        return Write(os, (byte)c);
     }
-    public static unsafe ostream* flush(ostream* _outs) {
-        return ca(_outs);
+    public static unsafe ostream* flush(ostream* stream) {
+        return FlushStream(stream);
     }
-    public static unsafe ostream* endl(ostream* _outs) {
+    public static unsafe ostream* endl(ostream* stream) {
         // Writes a newline, then flushes, and returns the stream so calls can be chained.
-        ostream* __retval = bc(_outs, (byte)'\n');
-        ca(__retval);
+        ostream* __retval = Write(stream, (byte)'\n');
+        FlushStream(__retval);
         return __retval;
     }
     [SpecialName]
@@ -388,15 +388,15 @@ unsafe static partial class Module
         int width = 0;
         int height = 0;
         int maximum = 0;
-        istream* stream = (istream*)cf(&file, fileName, 1, 0, 0);
-        bb(stream, magic);
-        cb(cb(cb(stream, &width), &height), &maximum);
+        istream* stream = (istream*)IfstreamConstructor(&file, fileName, 1, 0, 0);
+        Read(stream, magic);
+        Read(Read(Read(stream, &width), &height), &maximum);
         int count = width * height;
         double* imageData = (double*)@new((uint)count * 24);
         double* coefficients = (double*)@new((uint)count * 24);
         for (int i = 0; i < count * 3; i++)
         {
-            cb(stream, imageData + i);
+            Read(stream, imageData + i);
             imageData[i] = imageData[i] / maximum;
             coefficients[i] = imageData[i];
         }
@@ -415,8 +415,8 @@ unsafe static partial class Module
         // The stream sits 12 bytes into the object (8 in bs), so the pointer is moved there before
         // both calls.
         ifstream* stream = (ifstream*)((byte*)s + 12);
-        cd(stream);
-        cc((ios*)stream);
+        IfstreamDestructor(stream);
+        IosDestructor((ios*)stream);
     }
     public static unsafe void br(haarDecomp* s, int width, int height) {
         // Writes what the window shows to out.ppm as a plain PPM, at width x height, nearest
@@ -427,10 +427,10 @@ unsafe static partial class Module
         bt(s, 0, 0, size, colour);
         fixed (byte* name = "out.ppm"u8, magic = "P3"u8)
         {
-            ostream* stream = (ostream*)cg(&file, (sbyte*)name, 2, 0, 0);
-            endl(bc(stream, (sbyte*)magic));
-            endl(bc(bc(bc(stream, width), (byte)' '), height));
-            endl(bc(stream, 255));
+            ostream* stream = (ostream*)OfstreamConstructor(&file, (sbyte*)name, 2, 0, 0);
+            endl(Write(stream, (sbyte*)magic));
+            endl(Write(Write(Write(stream, width), (byte)' '), height));
+            endl(Write(stream, 255));
             for (int y = 0; y < height; y++)
             {
                 for (int x = 0; x < width; x++)
@@ -438,7 +438,7 @@ unsafe static partial class Module
                     bt(s, x * size[0] / width, y * size[1] / height, size, colour);
                     for (int channel = 0; channel < 3; channel++)
                     {
-                        bc(bc(stream, (int)(Math.Clamp(colour[channel], 0f, 1f) * 255 + 0.5f)), (byte)' ');
+                        Write(Write(stream, (int)(Math.Clamp(colour[channel], 0f, 1f) * 255 + 0.5f)), (byte)' ');
                     }
                 }
                 endl(stream);
@@ -448,8 +448,8 @@ unsafe static partial class Module
     }
     public static unsafe void bs(ofstream* s) {
         ofstream* stream = (ofstream*)((byte*)s + 8);
-        ce(stream);
-        cc((ios*)stream);
+        OfstreamDestructor(stream);
+        IosDestructor((ios*)stream);
     }
     public static unsafe void bt(haarDecomp* s, int column, int row, int* size, float* colour) {
         // Shared by bo and br. The shown size: the current averages while zoomed (the state flag),

@@ -55,11 +55,11 @@ static void *attach(char *self, int offset, const char *name, const char *mode)
     return self;
 }
 
-void *cf(char *self, const char *name, int mode, int prot, int flags) { return attach(self, 12, name, "r"); }
-void *cg(char *self, const char *name, int mode, int prot, int flags) { return attach(self, 8, name, "w"); }
+void *ifstream_constructor(char *self, const char *name, int mode, int prot, int flags) { return attach(self, 12, name, "r"); }
+void *ofstream_constructor(char *self, const char *name, int mode, int prot, int flags) { return attach(self, 8, name, "w"); }
 
 /* Stream destructors close the file; the ios destructor has nothing left to do. */
-void cd(void *ios)
+void ifstream_destructor(void *ios)
 {
     FILE *opened = load(ios), *closed = NULL;
     if (opened)
@@ -67,14 +67,14 @@ void cd(void *ios)
     memcpy(ios, &closed, sizeof closed);
 }
 
-void ce(void *ios) { cd(ios); }
-void cc(void *ios) { }
+void ofstream_destructor(void *ios) { ifstream_destructor(ios); }
+void ios_destructor(void *ios) { }
 
 /* >> and <<: a stream whose file did not open reads and writes nothing. */
-void *bb(void *s, char *text) { if (file(s)) fscanf(file(s), "%s", text); return s; }
-void *cb_int(void *s, int *value) { if (file(s)) fscanf(file(s), "%d", value); return s; }
-void *cb_double(void *s, double *value) { if (file(s)) fscanf(file(s), "%lf", value); return s; }
-void *bc_byte(void *s, unsigned char value) { if (file(s)) fputc(value, file(s)); return s; }
-void *bc_int(void *s, int value) { if (file(s)) fprintf(file(s), "%d", value); return s; }
-void *bc_text(void *s, const char *text) { if (file(s)) fputs(text, file(s)); return s; }
-void *ca(void *s) { if (file(s)) fflush(file(s)); return s; }
+void *read_text(void *s, char *text) { if (file(s)) fscanf(file(s), "%s", text); return s; }
+void *read_int(void *s, int *value) { if (file(s)) fscanf(file(s), "%d", value); return s; }
+void *read_double(void *s, double *value) { if (file(s)) fscanf(file(s), "%lf", value); return s; }
+void *write_byte(void *s, unsigned char value) { if (file(s)) fputc(value, file(s)); return s; }
+void *write_int(void *s, int value) { if (file(s)) fprintf(file(s), "%d", value); return s; }
+void *write_text(void *s, const char *text) { if (file(s)) fputs(text, file(s)); return s; }
+void *flush_stream(void *s) { if (file(s)) fflush(file(s)); return s; }
