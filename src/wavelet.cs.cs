@@ -184,18 +184,18 @@ unsafe static partial class Module
     /// <summary>
     /// The two flags are single bytes at 32 and 33, after the eight 4-byte fields.
     /// </summary>
-    private const int OptionFlagOffset = 32;
-    private const int StateFlagOffset = 33;
+    private const int LiftDetailsOffset = 32;
+    private const int ZoomOffset = 33;
 
     private static haarDecomp* hd;
     private static int resX;
     private static int resY;
     // Held here so the callbacks live as long as the window.
-    private static readonly DisplayCallback display = bu;
-    private static readonly ReshapeCallback reshape = bz;
-    private static readonly KeyboardCallback keyboard = bx;
-    private static readonly MouseCallback mouse = bv;
-    private static readonly MotionCallback motion = bw;
+    private static readonly DisplayCallback display = OnDisplay;
+    private static readonly ReshapeCallback reshape = OnReshape;
+    private static readonly KeyboardCallback keyboard = OnKeyboard;
+    private static readonly MouseCallback mouse = OnMouse;
+    private static readonly MotionCallback motion = OnMotion;
 
     public static unsafe istream* Read(istream* stream, byte* line) {
         return Read(stream, (sbyte*)line);
@@ -214,9 +214,9 @@ unsafe static partial class Module
         return __retval;
     }
     [SpecialName]
-    public static unsafe haarDecomp* bd(haarDecomp* decomp) {
+    public static unsafe haarDecomp* Construct(haarDecomp* decomp) {
         byte* fields = (byte*)decomp;
-        *(bool*)(fields + StateFlagOffset) = false;
+        *(bool*)(fields + ZoomOffset) = false;
         *(int*)(fields + ImageDataOffset) = 0;
         *(int*)(fields + CoefficientsOffset) = 0;
         *(int*)(fields + WidthOffset) = 0;
@@ -226,27 +226,27 @@ unsafe static partial class Module
         *(int*)(fields + LevelOffset) = 0;
         return decomp;
     }
-    public static unsafe void be(haarDecomp* s) {
+    public static unsafe void Destruct(haarDecomp* decomp) {
         void* coefficients;
         void* imageData;
-        imageData = (void*)*(int*)((byte*)s + ImageDataOffset);
+        imageData = (void*)*(int*)((byte*)decomp + ImageDataOffset);
         if (imageData != null)
         {
             @delete(imageData);
         }
-        coefficients = (void*)*(int*)((byte*)s + CoefficientsOffset);
+        coefficients = (void*)*(int*)((byte*)decomp + CoefficientsOffset);
         if (coefficients != null)
         {
             @delete(coefficients);
         }
     }
-    public static unsafe void bf(haarDecomp* decomp, [MarshalAs(UnmanagedType.U1)] bool enabled) {
-        *(bool*)((byte*)decomp + OptionFlagOffset) = enabled;
+    public static unsafe void SetLiftDetails(haarDecomp* decomp, [MarshalAs(UnmanagedType.U1)] bool enabled) {
+        *(bool*)((byte*)decomp + LiftDetailsOffset) = enabled;
     }
-    public static unsafe void bg(haarDecomp* s) {
-        bf(s, !*(bool*)((byte*)s + OptionFlagOffset));
+    public static unsafe void ToggleLiftDetails(haarDecomp* decomp) {
+        SetLiftDetails(decomp, !*(bool*)((byte*)decomp + LiftDetailsOffset));
     }
-    public static unsafe void bh(haarDecomp* s, int coefficients, int workBuffer, int count, int step) {
+    public static unsafe void ReconstructLine(haarDecomp* decomp, int coefficients, int workBuffer, int count, int step) {
         // Inverse step on one line: averages in the first half, details in the second, and each
         // pair comes back as average + detail, average - detail. One channel at a time, copied
         // into the work buffer first.
@@ -267,8 +267,8 @@ unsafe static partial class Module
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    public static unsafe bool bi(haarDecomp* s) {
-        byte* fields = (byte*)s;
+    public static unsafe bool ReconstructLevel(haarDecomp* decomp) {
+        byte* fields = (byte*)decomp;
         int* level = (int*)(fields + LevelOffset);
         if (*level >= 1)
         {
@@ -284,26 +284,26 @@ unsafe static partial class Module
                 // Column pass. Coefficient elements are 24 bytes and work buffer elements are 4
                 // bytes, so column c starts at c*24 and c*4. It walks height elements, spaced
                 // stride elements apart.
-                bh(s, *coefficients + column * 24, *workBuffer + column * 4, *height, *stride);
+                ReconstructLine(decomp, *coefficients + column * 24, *workBuffer + column * 4, *height, *stride);
             }
             for (int row = 0; row < *height; row++)
             {
                 // Row pass. Row r starts stride*r elements in and walks width contiguous elements
                 // (step 1).
                 int start = *stride * row;
-                bh(s, start * 24 + *coefficients, start * 4 + *workBuffer, *width, 1);
+                ReconstructLine(decomp, start * 24 + *coefficients, start * 4 + *workBuffer, *width, 1);
             }
             *level = *level - 1;
             return true;
         }
         return false;
     }
-    public static unsafe void bj(haarDecomp* s) {
-        while (bi(s)) ;
+    public static unsafe void ReconstructFully(haarDecomp* decomp) {
+        while (ReconstructLevel(decomp)) ;
     }
-    public static unsafe void bk(haarDecomp* s, int coefficients, int workBuffer, int count, int step) {
-        // Forward step on one line, laid out as in bh: each pair (a, b) becomes (a + b) / 2 in the
-        // first half and (a - b) / 2 in the second.
+    public static unsafe void DecomposeLine(haarDecomp* decomp, int coefficients, int workBuffer, int count, int step) {
+        // Forward step on one line, laid out as in ReconstructLine: each pair (a, b) becomes
+        // (a + b) / 2 in the first half and (a - b) / 2 in the second.
         int half = count / 2;
         float* work = (float*)workBuffer;
         for (int channel = 0; channel < 3; channel++)
@@ -321,8 +321,8 @@ unsafe static partial class Module
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    public static unsafe bool bl(haarDecomp* s) {
-        byte* fields = (byte*)s;
+    public static unsafe bool DecomposeLevel(haarDecomp* decomp) {
+        byte* fields = (byte*)decomp;
         int* width = (int*)(fields + WidthOffset);
         int* height = (int*)(fields + HeightOffset);
         if (*width > 1 && *height > 1 && *width % 2 == 0 && *height % 2 == 0)
@@ -332,13 +332,13 @@ unsafe static partial class Module
             int* workBuffer = (int*)(fields + WorkBufferOffset);
             for (int row = 0; row < *height; row++)
             {
-                // The mirror of bi: rows first, then columns.
+                // The mirror of ReconstructLevel: rows first, then columns.
                 int start = *stride * row;
-                bk(s, start * 24 + *coefficients, start * 4 + *workBuffer, *width, 1);
+                DecomposeLine(decomp, start * 24 + *coefficients, start * 4 + *workBuffer, *width, 1);
             }
             for (int column = 0; column < *width; column++)
             {
-                bk(s, *coefficients + column * 24, *workBuffer + column * 4, *height, *stride);
+                DecomposeLine(decomp, *coefficients + column * 24, *workBuffer + column * 4, *height, *stride);
             }
             *width = *width / 2;
             *height = *height / 2;
@@ -347,25 +347,25 @@ unsafe static partial class Module
         }
         return false;
     }
-    public static unsafe void bm(haarDecomp* s) {
-        while (bl(s)) ;
+    public static unsafe void DecomposeFully(haarDecomp* decomp) {
+        while (DecomposeLevel(decomp)) ;
     }
-    public static unsafe void bn(haarDecomp* s) {
-        // The state flag is the zoom: while it is set, only the current averages fill the window.
-        bool* zoom = (bool*)((byte*)s + StateFlagOffset);
+    public static unsafe void ToggleZoom(haarDecomp* decomp) {
+        // While zoomed, only the current averages fill the window.
+        bool* zoom = (bool*)((byte*)decomp + ZoomOffset);
         *zoom = !*zoom;
     }
-    public static unsafe void bo(haarDecomp* s) {
+    public static unsafe void Draw(haarDecomp* decomp) {
         // One GL_QUADS (7) quad a shown element, over -1..1 with row 0 at the top.
         int* size = stackalloc int[2];
         float* colour = stackalloc float[3];
-        bt(s, 0, 0, size, colour);
+        ShownElement(decomp, 0, 0, size, colour);
         glBegin(7);
         for (int row = 0; row < size[1]; row++)
         {
             for (int column = 0; column < size[0]; column++)
             {
-                bt(s, column, row, size, colour);
+                ShownElement(decomp, column, row, size, colour);
                 glColor3f(colour[0], colour[1], colour[2]);
                 float left = column * 2f / size[0] - 1;
                 float right = (column + 1) * 2f / size[0] - 1;
@@ -379,7 +379,7 @@ unsafe static partial class Module
         }
         glEnd();
     }
-    public static unsafe void bp(haarDecomp* s, sbyte* fileName) {
+    public static unsafe void ReadPpm(haarDecomp* decomp, sbyte* fileName) {
         // Reads a plain PPM (P3, no comment lines): the magic word, width, height and maximum, then
         // the samples, divided by the maximum. Image data and coefficients take 24 bytes an
         // element, the work buffer 4.
@@ -400,7 +400,7 @@ unsafe static partial class Module
             imageData[i] = imageData[i] / maximum;
             coefficients[i] = imageData[i];
         }
-        byte* fields = (byte*)s;
+        byte* fields = (byte*)decomp;
         *(int*)(fields + ImageDataOffset) = (int)imageData;
         *(int*)(fields + CoefficientsOffset) = (int)coefficients;
         *(int*)(fields + WorkBufferOffset) = (int)@new((uint)count * 4);
@@ -409,22 +409,22 @@ unsafe static partial class Module
         *(int*)(fields + HeightOffset) = height;
         *(int*)(fields + WidthOffset) = width;
         *(int*)(fields + LevelOffset) = 0;
-        bq(&file);
+        DestroyIfstream(&file);
     }
-    public static unsafe void bq(ifstream* s) {
-        // The stream sits 12 bytes into the object (8 in bs), so the pointer is moved there before
+    public static unsafe void DestroyIfstream(ifstream* file) {
+        // The stream sits 12 bytes into the object (8 in DestroyOfstream), so the pointer is moved there before
         // both calls.
-        ifstream* stream = (ifstream*)((byte*)s + 12);
+        ifstream* stream = (ifstream*)((byte*)file + 12);
         IfstreamDestructor(stream);
         IosDestructor((ios*)stream);
     }
-    public static unsafe void br(haarDecomp* s, int width, int height) {
+    public static unsafe void WritePpm(haarDecomp* decomp, int width, int height) {
         // Writes what the window shows to out.ppm as a plain PPM, at width x height, nearest
         // element, each channel clamped and scaled to 0..255.
         ofstream file;
         int* size = stackalloc int[2];
         float* colour = stackalloc float[3];
-        bt(s, 0, 0, size, colour);
+        ShownElement(decomp, 0, 0, size, colour);
         fixed (byte* name = "out.ppm"u8, magic = "P3"u8)
         {
             ostream* stream = (ostream*)OfstreamConstructor(&file, (sbyte*)name, 2, 0, 0);
@@ -435,7 +435,7 @@ unsafe static partial class Module
             {
                 for (int x = 0; x < width; x++)
                 {
-                    bt(s, x * size[0] / width, y * size[1] / height, size, colour);
+                    ShownElement(decomp, x * size[0] / width, y * size[1] / height, size, colour);
                     for (int channel = 0; channel < 3; channel++)
                     {
                         Write(Write(stream, (int)(Math.Clamp(colour[channel], 0f, 1f) * 255 + 0.5f)), (byte)' ');
@@ -444,43 +444,43 @@ unsafe static partial class Module
                 endl(stream);
             }
         }
-        bs(&file);
+        DestroyOfstream(&file);
     }
-    public static unsafe void bs(ofstream* s) {
-        ofstream* stream = (ofstream*)((byte*)s + 8);
+    public static unsafe void DestroyOfstream(ofstream* file) {
+        ofstream* stream = (ofstream*)((byte*)file + 8);
         OfstreamDestructor(stream);
         IosDestructor((ios*)stream);
     }
-    public static unsafe void bt(haarDecomp* s, int column, int row, int* size, float* colour) {
-        // Shared by bo and br. The shown size: the current averages while zoomed (the state flag),
-        // else the whole array. The colour of element (column, row): while the option flag is set,
-        // 0.5 is added outside the averages, so signed details show around mid grey.
-        byte* fields = (byte*)s;
+    public static unsafe void ShownElement(haarDecomp* decomp, int column, int row, int* size, float* colour) {
+        // Shared by Draw and WritePpm. The shown size: the current averages while zoomed, else the
+        // whole array. The colour of element (column, row): while details are lifted, 0.5 is added
+        // outside the averages, so signed details show around mid grey.
+        byte* fields = (byte*)decomp;
         int width = *(int*)(fields + WidthOffset);
         int height = *(int*)(fields + HeightOffset);
         int stride = *(int*)(fields + StrideOffset);
-        bool zoom = *(bool*)(fields + StateFlagOffset);
+        bool zoom = *(bool*)(fields + ZoomOffset);
         size[0] = zoom ? width : stride;
         size[1] = zoom ? height : *(int*)(fields + TotalHeightOffset);
         double* element = (double*)*(int*)(fields + CoefficientsOffset) + (row * stride + column) * 3;
-        bool lifted = *(bool*)(fields + OptionFlagOffset) && (column >= width || row >= height);
+        bool lifted = *(bool*)(fields + LiftDetailsOffset) && (column >= width || row >= height);
         for (int channel = 0; channel < 3; channel++)
         {
             colour[channel] = (float)(element[channel] + (lifted ? 0.5 : 0));
         }
     }
-    public static unsafe void bu() {
+    public static unsafe void OnDisplay() {
         // 0x4000 is GL_COLOR_BUFFER_BIT. Only colour is cleared before drawing into the back
         // buffer, which the swap then shows.
         glClear(0x4000);
-        bo(hd);
+        Draw(hd);
         glutSwapBuffers();
     }
-    public static void bv(int button, int state, int x, int y) {
+    public static void OnMouse(int button, int state, int x, int y) {
     }
-    public static void bw(int x, int y) {
+    public static void OnMotion(int x, int y) {
     }
-    public static unsafe void bx(byte key, int x, int y) {
+    public static unsafe void OnKeyboard(byte key, int x, int y) {
         // Any key, including ones not listed, falls through to the redisplay request below. Return
         // values from single steps are ignored, so '-' at level 0 just redraws.
         switch (key)
@@ -489,31 +489,31 @@ unsafe static partial class Module
                 exit(0);
                 break;
             case 43:     /* '+' */
-                bl(hd);
+                DecomposeLevel(hd);
                 break;
             case 45:     /* '-' */
-                bi(hd);
+                ReconstructLevel(hd);
                 break;
             case 99:     /* 'c' */
-                bg(hd);
+                ToggleLiftDetails(hd);
                 break;
             case 100:    /* 'd' */
-                bm(hd);
+                DecomposeFully(hd);
                 break;
             case 114:    /* 'r' */
-                bj(hd);
+                ReconstructFully(hd);
                 break;
             case 119:    /* 'w' */
-                // Uses the size last stored by bz, so it matches the current window.
-                br(hd, resX, resY);
+                // Uses the size last stored by OnReshape, so it matches the current window.
+                WritePpm(hd, resX, resY);
                 break;
             case 122:    /* 'z' */
-                bn(hd);
+                ToggleZoom(hd);
                 break;
         }
         glutPostRedisplay();
     }
-    public static void bz(int width, int height) {
+    public static void OnReshape(int width, int height) {
         // Kept so the 'w' key can use the window size after a resize.
         resX = width;
         resY = height;
@@ -528,12 +528,12 @@ unsafe static partial class Module
         glutPostRedisplay();
     }
     public static unsafe int Main(string[] args) {
-        hd = bd((haarDecomp*)@new((uint)sizeof(haarDecomp)));
-        bf(hd, false);
+        hd = Construct((haarDecomp*)@new((uint)sizeof(haarDecomp)));
+        SetLiftDetails(hd, false);
         sbyte* name = args.Length > 0 ? (sbyte*)Marshal.StringToHGlobalAnsi(args[0]) : null;
         if (name != null)
         {
-            bp(hd, name);
+            ReadPpm(hd, name);
         }
         int width = *(int*)((byte*)hd + StrideOffset);
         if (width == 0)
@@ -541,7 +541,7 @@ unsafe static partial class Module
             Console.Error.WriteLine("usage: wavelet picture.ppm (a plain PPM, P3, that can be read)");
             return 1;
         }
-        // GLUT_DOUBLE | GLUT_RGB, as bu swaps buffers; the window takes the picture's size.
+        // GLUT_DOUBLE | GLUT_RGB, as OnDisplay swaps buffers; the window takes the picture's size.
         int argc = 1;
         sbyte** argv = stackalloc sbyte*[] { name, null };
         glutInit(&argc, argv);

@@ -33,7 +33,8 @@ void delete(void *pointer)
 }
 
 /* A stream object starts with a pointer to its ios part, 12 bytes in for an ifstream and 8 for an
-   ofstream (where bq and bs find it), and the ios part holds the FILE. Neither need be aligned. */
+   ofstream (where DestroyIfstream and DestroyOfstream find it), and the ios part holds the FILE.
+   Neither need be aligned. */
 static void *load(const void *from)
 {
     void *pointer;

@@ -9,14 +9,14 @@ public unsafe class WaveletTests
     // The 4x2 grey picture the keys are tried on, over a maximum of 8.
     static readonly int[] Picture = { 8, 4, 2, 6, 0, 4, 6, 2 };
 
-    // Writes a plain PPM to a new current folder, where 'w' writes too, and loads it through bp.
+    // Writes a plain PPM to a new current folder, where 'w' writes too, and loads it through ReadPpm.
     static haarDecomp* Load(string ppm)
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
         File.WriteAllText("in.ppm", ppm);
-        haarDecomp* s = Module.bd((haarDecomp*)Module.@new(36));
-        Module.bf(s, false);
-        Module.bp(s, (sbyte*)Marshal.StringToHGlobalAnsi("in.ppm"));
+        haarDecomp* s = Module.Construct((haarDecomp*)Module.@new((uint)sizeof(haarDecomp)));
+        Module.SetLiftDetails(s, false);
+        Module.ReadPpm(s, (sbyte*)Marshal.StringToHGlobalAnsi("in.ppm"));
         return s;
     }
 
@@ -31,7 +31,7 @@ public unsafe class WaveletTests
 
     static string[] Written(haarDecomp* s, int width, int height)
     {
-        Module.br(s, width, height);
+        Module.WritePpm(s, width, height);
         return File.ReadAllText("out.ppm").Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries);
     }
 
@@ -47,17 +47,17 @@ public unsafe class WaveletTests
     public void PlusGivesAveragesAndDetailsAndMinusUndoesIt()
     {
         haarDecomp* s = Grey(4, 2, Picture);
-        Assert.True(Module.bl(s));
+        Assert.True(Module.DecomposeLevel(s));
         double[] expected = { .5, .5, 0, 0, .25, 0, .25, -.25 };
         for (int c = 0; c < 3; c++)
         {
             Assert.Equal(expected, Enumerable.Range(0, 8).Select(i => Coefficient(s, i, c)));
         }
         Assert.Equal(new[] { 2, 1, 1 }, new[] { 24, 20, 28 }.Select(o => Field(s, o)));
-        Assert.False(Module.bl(s));
-        Assert.True(Module.bi(s));
+        Assert.False(Module.DecomposeLevel(s));
+        Assert.True(Module.ReconstructLevel(s));
         Assert.Equal(Picture.Select(v => v / 8.0), Enumerable.Range(0, 8).Select(i => Coefficient(s, i, 1)));
-        Assert.False(Module.bi(s));
+        Assert.False(Module.ReconstructLevel(s));
     }
 
     [Fact]
@@ -65,9 +65,9 @@ public unsafe class WaveletTests
     {
         int[] values = { 1, 5, 3, 7, 2, 8, 0, 4, 6, 6, 1, 3, 8, 2, 5, 0 };
         haarDecomp* s = Grey(4, 4, values);
-        Module.bm(s);
+        Module.DecomposeFully(s);
         Assert.Equal(2, Field(s, 28));
-        Module.bj(s);
+        Module.ReconstructFully(s);
         Assert.Equal(0, Field(s, 28));
         Assert.Equal(values.Select(v => v / 8.0), Enumerable.Range(0, 16).Select(i => Coefficient(s, i, 2)));
     }
@@ -83,12 +83,12 @@ public unsafe class WaveletTests
         {
             Assert.Equal(shown[i / 16 * 4 + i % 8 / 2], whole[4 + i * 3]);
         }
-        Module.bl(s);
+        Module.DecomposeLevel(s);
         Assert.Equal("0", Written(s, 4, 2)[4 + 7 * 3]);
-        Module.bn(s);
+        Module.ToggleZoom(s);
         Assert.Equal(Enumerable.Repeat("128", 6), Written(s, 2, 1).Skip(4));
-        Module.bn(s);
-        Module.bg(s);
+        Module.ToggleZoom(s);
+        Module.ToggleLiftDetails(s);
         Assert.Equal(new[] { "128", "128", "191", "64" }, new[] { 0, 2, 4, 7 }.Select(i => Written(s, 4, 2)[4 + i * 3]));
     }
 
