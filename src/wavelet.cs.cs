@@ -209,9 +209,7 @@ unsafe static partial class Module
     }
     public static unsafe ostream* endl(ostream* stream) {
         // Writes a newline, then flushes, and returns the stream so calls can be chained.
-        ostream* __retval = Write(stream, (byte)'\n');
-        FlushStream(__retval);
-        return __retval;
+        return FlushStream(Write(stream, (byte)'\n'));
     }
     [SpecialName]
     public static unsafe haarDecomp* Construct(haarDecomp* decomp) {
@@ -227,14 +225,12 @@ unsafe static partial class Module
         return decomp;
     }
     public static unsafe void Destruct(haarDecomp* decomp) {
-        void* coefficients;
-        void* imageData;
-        imageData = (void*)*(int*)((byte*)decomp + ImageDataOffset);
+        void* imageData = (void*)*(int*)((byte*)decomp + ImageDataOffset);
         if (imageData != null)
         {
             @delete(imageData);
         }
-        coefficients = (void*)*(int*)((byte*)decomp + CoefficientsOffset);
+        void* coefficients = (void*)*(int*)((byte*)decomp + CoefficientsOffset);
         if (coefficients != null)
         {
             @delete(coefficients);
@@ -278,7 +274,7 @@ unsafe static partial class Module
             int* coefficients = (int*)(fields + CoefficientsOffset);
             int* workBuffer = (int*)(fields + WorkBufferOffset);
             *width = *width * 2;
-            *height = *height << 1;
+            *height = *height * 2;
             for (int column = 0; column < *width; column++)
             {
                 // Column pass. Coefficient elements are 24 bytes and work buffer elements are 4
@@ -557,7 +553,7 @@ unsafe static partial class Module
         glutMainLoop();
         return 0;
     }
-};
+}
 
 // Eight 4-byte fields, the two flag bytes and padding, at the offsets Module names.
 [StructLayout(LayoutKind.Sequential, Size = 36)]
